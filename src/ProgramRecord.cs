@@ -76,8 +76,8 @@ namespace SetCBLUserImage
             // Get the length of the program name.
             int nameLength = (data[2]) | (data[3] << 8);
 
-            // Get the program name.
-            string name = Encoding.ASCII.GetString(data, 4, nameLength);
+            // Get the program name, without the zero bytes GetSaveData pads it with.
+            string name = Encoding.ASCII.GetString(data, 4, nameLength).TrimEnd('\0');
 
             // Decode data here!
             int dataLength;
