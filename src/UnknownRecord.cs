@@ -15,9 +15,9 @@ namespace SetCBLUserImage
 
         public override byte[] GetSaveData()
         {
-            // Returned unwrapped, unlike the typed records, which add a header through
-            // _WrapSaveData.
-            return Data;
+            // Wrapped like the typed records, so the header is rebuilt from Marker, Type and
+            // Unknown1.
+            return _WrapSaveData(Data);
         }
     }
 }
