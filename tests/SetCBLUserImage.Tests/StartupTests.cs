@@ -17,6 +17,7 @@ namespace SetCBLUserImage.Tests
     {
         private static readonly byte[] _OS = Enumerable.Range(1, 20).Select(t => (byte)t).ToArray();
         private readonly string _folder = Directory.CreateTempSubdirectory("cbl").FullName;
+        private int _exitCode;
 
         public void Dispose()
         {
@@ -189,8 +190,6 @@ namespace SetCBLUserImage.Tests
 
         // Running the program
 
-        private int _exitCode;
-
         private string _Run(params string[] args)
         {
             var console = Console.Out;
@@ -254,13 +253,31 @@ namespace SetCBLUserImage.Tests
         /// </summary>
         private string _WriteUpdate(params byte[][] records)
         {
-            var image = new[]
+            var strings = _Bytes(w =>
             {
-                _Record(0x7777, _Bytes(w => { w.Write(_Field("NAMES", 28)); w.Write(2); w.Write(_Field("ALPHA", 20)); w.Write(_Field("BETA", 20)); })),
-                _Record(0x8888, _Bytes(w => { w.Write(_Field("TEMPS", 28)); w.Write(3); w.Write(1.5f); w.Write(-2.25f); w.Write(100f); })),
-                _ProgramRecord(0x73, "HELLO", 0xDE, 0xAD, 0xBE),
-                _Record(0xBBBB, _Bytes(w => { w.Write((byte)0x73); w.Write((byte)0); w.Write(_Field("MYAPP   ", 8)); w.Write(5); w.Write(new byte[] { 9, 8, 7, 6, 5 }); })),
-            }.Concat(records).SelectMany(t => t).ToArray();
+                w.Write(_Field("NAMES", 28));
+                w.Write(2);
+                w.Write(_Field("ALPHA", 20));
+                w.Write(_Field("BETA", 20));
+            });
+            var reals = _Bytes(w =>
+            {
+                w.Write(_Field("TEMPS", 28));
+                w.Write(3);
+                w.Write(1.5f);
+                w.Write(-2.25f);
+                w.Write(100f);
+            });
+            var app = _Bytes(w =>
+            {
+                w.Write((byte)0x73);
+                w.Write((byte)0);
+                w.Write(_Field("MYAPP   ", 8));
+                w.Write(5);
+                w.Write(new byte[] { 9, 8, 7, 6, 5 });
+            });
+            var image = new[] { _Record(0x7777, strings), _Record(0x8888, reals), _ProgramRecord(0x73, "HELLO", 0xDE, 0xAD, 0xBE), _Record(0xBBBB, app) }
+                .Concat(records).SelectMany(t => t).ToArray();
             return _Write("in.c2u", _Block("OS", 0x23, _OS).Concat(_Block("BOOT", 0x24, new byte[] { 0xAA, 0x55 })).Concat(_Block("USER", 0x29, image)).ToArray());
         }
 
@@ -270,7 +287,16 @@ namespace SetCBLUserImage.Tests
         /// </summary>
         private static byte[] _ProgramRecord(byte machineID, string name, params byte[] data)
         {
-            return _Record(0x9999, _Bytes(w => { w.Write(machineID); w.Write((byte)0x05); w.Write((ushort)name.Length); w.Write(Encoding.ASCII.GetBytes(name)); w.Write((ushort)(data.Length + 2)); w.Write((ushort)data.Length); w.Write(data); }));
+            return _Record(0x9999, _Bytes(w =>
+            {
+                w.Write(machineID);
+                w.Write((byte)0x05);
+                w.Write((ushort)name.Length);
+                w.Write(Encoding.ASCII.GetBytes(name));
+                w.Write((ushort)(data.Length + 2));
+                w.Write((ushort)data.Length);
+                w.Write(data);
+            }));
         }
 
         /// <summary>
@@ -287,7 +313,15 @@ namespace SetCBLUserImage.Tests
                 for (int bit = 0; bit < 8; bit++)
                     crc = (crc & 0x80000000) != 0 ? (crc << 1) ^ 0x04C11DB7 : crc << 1;
             }
-            return _Bytes(w => { w.Write((ushort)0x37AE); w.Write(type); w.Write((ushort)(payload.Length / 2 + 6)); w.Write(~crc); w.Write((ushort)0xB4BD); w.Write(payload); });
+            return _Bytes(w =>
+            {
+                w.Write((ushort)0x37AE);
+                w.Write(type);
+                w.Write((ushort)(payload.Length / 2 + 6));
+                w.Write(~crc);
+                w.Write((ushort)0xB4BD);
+                w.Write(payload);
+            });
         }
 
         /// <summary>
@@ -300,10 +334,15 @@ namespace SetCBLUserImage.Tests
             var is86 = signature == "**TI86**";
             var body = _Bytes(w =>
             {
-                w.Write((ushort)(is86 ? 12 : 11)); w.Write((ushort)(data.Length + 2)); w.Write(type);
+                w.Write((ushort)(is86 ? 12 : 11));
+                w.Write((ushort)(data.Length + 2));
+                w.Write(type);
                 if (is86)
                     w.Write((byte)name.Length);
-                w.Write(_Field(name, 8)); w.Write((ushort)(data.Length + 2)); w.Write((ushort)data.Length); w.Write(data);
+                w.Write(_Field(name, 8));
+                w.Write((ushort)(data.Length + 2));
+                w.Write((ushort)data.Length);
+                w.Write(data);
             });
             return _Field(signature, 55).Concat(body).Concat(BitConverter.GetBytes((ushort)body.Sum(t => t))).ToArray();
         }
