@@ -42,8 +42,8 @@ namespace SetCBLUserImage
         {
             var ms = new MemoryStream();
             var comment = new byte[28];
-            // Only the first 20 characters are kept; the rest of the 28-byte field stays zero.
-            var bytes = Encoding.ASCII.GetBytes(Comment.Substring(0, Math.Min(20, Comment.Length)));
+            // The comment fills up to the whole 28-byte field; the rest of it stays zero.
+            var bytes = Encoding.ASCII.GetBytes(Comment.Substring(0, Math.Min(28, Comment.Length)));
             Array.Copy(bytes, 0, comment, 0, bytes.Length);
             ms.Write(comment, 0, comment.Length);
 

@@ -32,9 +32,9 @@ namespace SetCBLUserImage
         {
             var ms = new MemoryStream();
             var comment = new byte[28];
-            // The comment is cut or space-padded to exactly 20 bytes inside a 28-byte zero-filled
-            // field.
-            var bytes = Encoding.ASCII.GetBytes(Comment.Substring(0, Math.Min(20, Comment.Length)).PadRight(20, ' '));
+            // The comment is cut to the 28-byte field and space-padded to at least 20 bytes; the
+            // rest of the field stays zero.
+            var bytes = Encoding.ASCII.GetBytes(Comment.Substring(0, Math.Min(28, Comment.Length)).PadRight(20, ' '));
             Array.Copy(bytes, 0, comment, 0, bytes.Length);
             ms.Write(comment, 0, comment.Length);
 

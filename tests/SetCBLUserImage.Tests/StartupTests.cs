@@ -44,7 +44,7 @@ namespace SetCBLUserImage.Tests
             Assert.Equal(File.ReadAllBytes(input), File.ReadAllBytes(_Path("out.c2u")));
             var update = CBL2OSUpdate.Load(_Path("out.c2u"));
             Assert.Equal(_OS, update.BaseCode.Data);
-            Assert.Equal("NAMES | TEMPS | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605", _Describe(update.UserImage.Files));
+            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605", _Describe(update.UserImage.Files));
             Assert.Equal("ALPHA,BETA", string.Join(",", Assert.IsType<StringArrayRecord>(update.UserImage.Files[0]).Values));
             Assert.Equal(new[] { 1.5f, -2.25f, 100f }, Assert.IsType<RealArrayRecord>(update.UserImage.Files[1]).Values);
         }
@@ -61,7 +61,7 @@ namespace SetCBLUserImage.Tests
 
             _Run(new[] { "--input=" + _WriteUpdate(), "--output=" + _Path("out.c2u") }.Concat(files).ToArray());
 
-            Assert.Equal("NAMES | TEMPS | MYAPP 73 00 0908070605 | HELLO 73 05 01020304 | GAME 86 12 0506 | NOTES 88 0B 070809",
+            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | MYAPP 73 00 0908070605 | HELLO 73 05 01020304 | GAME 86 12 0506 | NOTES 88 0B 070809",
                 _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
         }
 
@@ -92,7 +92,7 @@ namespace SetCBLUserImage.Tests
             var output = _Run("--input=" + _WriteUpdate(), "--output=" + _Path("out.c2u"), folder);
 
             Assert.Contains("WARNING: '" + Path.Combine(folder, "README.txt") + "' is not a valid calculator file.", output);
-            Assert.Equal("NAMES | TEMPS | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605 | WORLD 73 05 01",
+            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605 | WORLD 73 05 01",
                 _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
         }
 
@@ -104,7 +104,7 @@ namespace SetCBLUserImage.Tests
             var output = _Run("--input=" + input, "--output=" + _Path("out.c2u"), "--strip-files-for=83p,89,99");
 
             Assert.DoesNotContain("ERROR", output);
-            Assert.Equal("NAMES | TEMPS | KEPT 86 05 01", _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
+            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | KEPT 86 05 01", _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
         }
 
         [Fact]
@@ -253,16 +253,17 @@ namespace SetCBLUserImage.Tests
         /// </summary>
         private string _WriteUpdate(params byte[][] records)
         {
+            // Both arrays' comments run past 20 characters, into the last bytes of their field.
             var strings = _Bytes(w =>
             {
-                w.Write(_Field("NAMES", 28));
+                w.Write(_Field("NAMES OF THE TANK OPERATORS", 28));
                 w.Write(2);
                 w.Write(_Field("ALPHA", 20));
                 w.Write(_Field("BETA", 20));
             });
             var reals = _Bytes(w =>
             {
-                w.Write(_Field("TEMPS", 28));
+                w.Write(_Field("TEMPERATURES OF TANK ONE", 28));
                 w.Write(3);
                 w.Write(1.5f);
                 w.Write(-2.25f);
