@@ -106,11 +106,11 @@ namespace SetCBLUserImage
                     case 0x00:
                         int first;
                         // Apps treat the base as a linear offset; other files use segment
-                        // addressing (base << 4 | addr).
+                        // addressing (base << 4) + addr.
                         if (isApp)
                             first = baseaddr + addr;
                         else
-                            first = (baseaddr << 4) | (addr);
+                            first = (baseaddr << 4) + (addr);
                         for (int i = 0; i < data.Length; i++)
                             fileMem.Add(first + i, data[i]);
                         break;
