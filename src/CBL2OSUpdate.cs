@@ -29,7 +29,7 @@ namespace SetCBLUserImage
         public static CBL2OSUpdate Load(string fileName, bool ignoreChecksums)
         {
             CBL2OSUpdate output = new CBL2OSUpdate();
-            FileStream input = new FileStream(fileName, FileMode.Open);
+            using FileStream input = new FileStream(fileName, FileMode.Open);
             // Blocks follow each other with no separator, and each Load leaves the stream at the
             // next block.
             while (input.Position < input.Length)
@@ -60,7 +60,7 @@ namespace SetCBLUserImage
         /// </summary>
         public void Save(string fileName, bool excludeOS)
         {
-            FileStream output = new FileStream(fileName, FileMode.Create);
+            using FileStream output = new FileStream(fileName, FileMode.Create);
             foreach (IntelHexFile file in _hexFiles)
                 if (!excludeOS || file.DataType != 0x23)
                 {

@@ -26,7 +26,7 @@ namespace SetCBLUserImage
         public static CalculatorProgram Load(string fileName, bool ignoreChecksums)
         {
             CalculatorProgram output = new CalculatorProgram();
-            FileStream input = new FileStream(fileName, FileMode.Open);
+            using FileStream input = new FileStream(fileName, FileMode.Open);
             byte[] headerBytes = new byte[8];
             input.Read(headerBytes, 0, headerBytes.Length);
             // The first 8 bytes are the signature, and an unknown signature throws before anything

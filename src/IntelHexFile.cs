@@ -39,7 +39,7 @@ namespace SetCBLUserImage
         }
         public static IntelHexFile Load(string fileName, bool isApp, bool ignoreChecksums)
         {
-            FileStream input = new FileStream(fileName, FileMode.Open);
+            using FileStream input = new FileStream(fileName, FileMode.Open);
             IntelHexFile output = Load(input, isApp, ignoreChecksums);
             input.Close();
             return output;
