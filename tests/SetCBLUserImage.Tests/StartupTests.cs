@@ -16,6 +16,8 @@ namespace SetCBLUserImage.Tests
     public class StartupTests : IDisposable
     {
         private static readonly byte[] _OS = Enumerable.Range(1, 20).Select(t => (byte)t).ToArray();
+        // The fixture's string and real arrays as _Describe gives them.
+        private const string _ArrayRecords = "NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE";
         private readonly string _folder = Directory.CreateTempSubdirectory("cbl").FullName;
         private int _exitCode;
 
@@ -44,7 +46,7 @@ namespace SetCBLUserImage.Tests
             Assert.Equal(File.ReadAllBytes(input), File.ReadAllBytes(_Path("out.c2u")));
             var update = CBL2OSUpdate.Load(_Path("out.c2u"));
             Assert.Equal(_OS, update.BaseCode.Data);
-            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605", _Describe(update.UserImage.Files));
+            Assert.Equal(_ArrayRecords + " | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605", _Describe(update.UserImage.Files));
             Assert.Equal("ALPHA,BETA", string.Join(",", Assert.IsType<StringArrayRecord>(update.UserImage.Files[0]).Values));
             Assert.Equal(new[] { 1.5f, -2.25f, 100f }, Assert.IsType<RealArrayRecord>(update.UserImage.Files[1]).Values);
         }
@@ -61,7 +63,7 @@ namespace SetCBLUserImage.Tests
 
             _Run(new[] { "--input=" + _WriteUpdate(), "--output=" + _Path("out.c2u") }.Concat(files).ToArray());
 
-            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | MYAPP 73 00 0908070605 | HELLO 73 05 01020304 | GAME 86 12 0506 | NOTES 88 0B 070809",
+            Assert.Equal(_ArrayRecords + " | MYAPP 73 00 0908070605 | HELLO 73 05 01020304 | GAME 86 12 0506 | NOTES 88 0B 070809",
                 _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
         }
 
@@ -92,7 +94,7 @@ namespace SetCBLUserImage.Tests
             var output = _Run("--input=" + _WriteUpdate(), "--output=" + _Path("out.c2u"), folder);
 
             Assert.Contains("WARNING: '" + Path.Combine(folder, "README.txt") + "' is not a valid calculator file.", output);
-            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605 | WORLD 73 05 01",
+            Assert.Equal(_ArrayRecords + " | HELLO 73 05 DEADBE | MYAPP 73 00 0908070605 | WORLD 73 05 01",
                 _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
         }
 
@@ -104,7 +106,7 @@ namespace SetCBLUserImage.Tests
             var output = _Run("--input=" + input, "--output=" + _Path("out.c2u"), "--strip-files-for=83p,89,99");
 
             Assert.DoesNotContain("ERROR", output);
-            Assert.Equal("NAMES OF THE TANK OPERATORS | TEMPERATURES OF TANK ONE | KEPT 86 05 01", _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
+            Assert.Equal(_ArrayRecords + " | KEPT 86 05 01", _Describe(CBL2OSUpdate.Load(_Path("out.c2u")).UserImage.Files));
         }
 
         [Fact]
