@@ -60,14 +60,14 @@ namespace SetCBLUserImage
             string name = Encoding.ASCII.GetString(data, 2, 8).Trim();
 
             // Get the length of application data.
-            int evSize = data[10] | (data[11] << 8) | (data[12] << 16) | (data[13] << 24);
+            int dataLength = data[10] | (data[11] << 8) | (data[12] << 16) | (data[13] << 24);
 
             // Copy the application data.
-            byte[] evData = new byte[evSize];
+            byte[] applicationData = new byte[dataLength];
             // Payload starts at offset 14: 2 ID bytes, 8 name bytes and 4 length bytes.
-            Array.Copy(data, 14, evData, 0, evData.Length);
+            Array.Copy(data, 14, applicationData, 0, applicationData.Length);
 
-            _Init(data[0], data[1], name, evData);
+            _Init(data[0], data[1], name, applicationData);
         }
 
         // Private methods

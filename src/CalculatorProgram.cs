@@ -51,9 +51,9 @@ namespace SetCBLUserImage
                     // formats.
                     if (output.Type == CalculatorType.TI86)
                         input.ReadByte();
-                    byte[] dataBytes = new byte[8];
-                    input.Read(dataBytes, 0, dataBytes.Length);
-                    output.Name = Encoding.ASCII.GetString(dataBytes).Trim('\0').Trim();
+                    byte[] variableNameBytes = new byte[8];
+                    input.Read(variableNameBytes, 0, variableNameBytes.Length);
+                    output.Name = Encoding.ASCII.GetString(variableNameBytes).Trim('\0').Trim();
                     // The stored size includes the 2-byte length prefix of the variable data,
                     // which is dropped here, so a size below 2 gives a negative array length.
                     output.Data = new byte[((mainDataSizeBytes[0]) | (mainDataSizeBytes[1] << 8)) - 2];

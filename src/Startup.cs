@@ -188,8 +188,8 @@ namespace SetCBLUserImage
                     }
                     else if (t.Type == UserImageRecord.RecordType.Program)
                     {
-                        var app = t as ProgramRecord;
-                        ret = machineID == app.MachineID;
+                        var program = t as ProgramRecord;
+                        ret = machineID == program.MachineID;
                     }
                     return ret;
                 }).ToList();

@@ -34,7 +34,7 @@ namespace SetCBLUserImage
             // Stays null for an unrecognised extension, so callers must expect a null record and
             // only a warning is printed.
             UserImageRecord output = null;
-            byte? fileType = null;
+            byte? machineID = null;
             string extLower = Path.GetExtension(fileName).TrimStart(new[] { '.' }).ToLower();
             switch (extLower)
             {
@@ -42,36 +42,36 @@ namespace SetCBLUserImage
                 // device type becomes the record's machine ID.
                 case "73k":
                 case "8xk":
-                    IntelHexFile os = IntelHexFile.Load(fileName, true, ignoreChecksums);
-                    output = new ApplicationRecord(os.DeviceType, 0, os.Name, os.Data);
+                    IntelHexFile app = IntelHexFile.Load(fileName, true, ignoreChecksums);
+                    output = new ApplicationRecord(app.DeviceType, 0, app.Name, app.Data);
                     break;
                 case "73p":
-                    fileType = 0x74;
+                    machineID = 0x74;
                     break;
                 case "82p":
-                    fileType = 0x82;
+                    machineID = 0x82;
                     break;
                 case "83p":
-                    fileType = 0x83;
+                    machineID = 0x83;
                     break;
                 case "8xp":
-                    fileType = 0x73;
+                    machineID = 0x73;
                     break;
                 case "86p":
-                    fileType = 0x86;
+                    machineID = 0x86;
                     break;
                 case "89p":
                 case "89z":
-                    fileType = 0x98;
+                    machineID = 0x98;
                     break;
                 case "92p":
-                    fileType = 0x89;
+                    machineID = 0x89;
                     break;
                 case "9xp":
                 case "9xz":
                 case "v2p":
                 case "v2z":
-                    fileType = 0x88;
+                    machineID = 0x88;
                     break;
                 default:
                     Console.WriteLine(string.Format("WARNING: {0} is not a valid calculator file to include", fileName));
@@ -79,12 +79,12 @@ namespace SetCBLUserImage
             }
             // Every program extension shares one loader; only the machine ID byte written into the
             // record differs per extension.
-            if (fileType != null)
+            if (machineID != null)
             {
                 CalculatorProgram prgm = CalculatorProgram.Load(fileName, ignoreChecksums);
                 // The null check above guarantees the cast from the nullable byte has a value
                 // here.
-                output = new ProgramRecord((byte)fileType, prgm.DataTypeID, prgm.Name, prgm.Data);
+                output = new ProgramRecord((byte)machineID, prgm.DataTypeID, prgm.Name, prgm.Data);
             }
             return output;
         }
