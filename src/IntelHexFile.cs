@@ -88,10 +88,10 @@ namespace SetCBLUserImage
                 // A valid line is a colon plus whole hex pairs, so its length is odd.
                 if (line[0] != ':' || line.Length % 2 != 1)
                     throw new FileLoadException("Invalid line found: " + line);
-                byte[] bytes = new byte[(line.Length - 1) / 2]; ;
+                byte[] bytes = new byte[(line.Length - 1) / 2];
                 for (int i = 0; i < bytes.Length; i++)
                     bytes[i] = (byte)Convert.ToInt32(line.Substring((i * 2) + 1, 2), 16);
-                byte[] data = new byte[(int)bytes[0]];
+                byte[] data = new byte[bytes[0]];
                 int addr = (bytes[1] << 8) | (bytes[2]);
                 byte type = bytes[3];
                 Array.Copy(bytes, 4, data, 0, data.Length);

@@ -33,8 +33,7 @@ namespace SetCBLUserImage
                 {
                     Array.Reverse(chunk);
                 }
-                var value = BitConverter.ToSingle(chunk, 0);
-                Values[ctr] = value;
+                Values[ctr] = BitConverter.ToSingle(chunk, 0);
             }
         }
 
@@ -57,7 +56,7 @@ namespace SetCBLUserImage
 
             foreach (var value in Values)
             {
-                var floatBytes = BitConverter.GetBytes((float)value);
+                var floatBytes = BitConverter.GetBytes(value);
                 if (!BitConverter.IsLittleEndian)
                 {
                     Array.Reverse(floatBytes);

@@ -38,7 +38,7 @@ namespace SetCBLUserImage
                 if (marker == 0x37AE)
                 {
                     var unknown1 = (UInt16)((_file.Data[current + 11] << 8) | (_file.Data[current + 10]));
-                    var type = (UserImageRecord.RecordType)(UInt16)((_file.Data[current + 3] << 8) | (_file.Data[current + 2]));
+                    var type = (UserImageRecord.RecordType)((_file.Data[current + 3] << 8) | (_file.Data[current + 2]));
                     var size = (UInt16)((_file.Data[current + 5] << 8) | (_file.Data[current + 4]));
                     var checksum = (ulong)(_file.Data[current + 6] | (_file.Data[current + 7] << 8) | (_file.Data[current + 8] << 16) | (_file.Data[current + 9] << 24)) & 0xFFFFFFFF;
                     // The stored size counts 16-bit words including the 12-byte header; for

@@ -187,9 +187,8 @@ namespace SetCBLUserImage
         }
         private static ulong _GetNext(ulong checksum, byte b)
         {
-            // Shifting left by 2 and dividing by 4 leaves the value unchanged, so the index is the
-            // top checksum byte XOR b, which is in 0..255.
-            ulong index = (((((checksum >> 24) & 0xFF) ^ b) << 2) / 4);
+            // The index is the top checksum byte XOR b, which is in 0..255.
+            ulong index = ((checksum >> 24) & 0xFF) ^ b;
             // The mask keeps the running value in 32 bits despite the 64-bit ulong.
             return _table[index] ^ ((checksum << 8) & 0xFFFFFFFF);
         }
